@@ -9,6 +9,8 @@ static class ApplicationConfiguration
         // This throws once any window has been created in the process, so it must stay ahead of
         // the first UI call.
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+#endif
     }
 }

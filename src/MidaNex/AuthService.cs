@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
@@ -185,4 +187,140 @@ internal sealed class CachedAuth
     public string LastVerifiedLocalUtc { get; set; } = "";
     public string LastSeenLocalUtc { get; set; } = "";
     public CachedFeature[] Features { get; set; } = Array.Empty<CachedFeature>();
+}
+
+/// <summary>
+/// The licence check. The member server's answer decides; the DPAPI-protected copy of the last
+/// granted session is used only when the server cannot be reached.
+/// </summary>
+internal static class AuthService
+{
+    private const string Notice = "提醒：";
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
+    private static readonly JsonSerializerOptions ReadOptions = new() { PropertyNameCaseInsensitive = true };
+
+    public static AuthResult Authorize(PluginConfig config)
+    {
+        var machineCode = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("MIDANEX-MACHINE|" + Environment.MachineName)));
+        var cachePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MidaNex", "auth_" + config.ProductCode + ".dat");
+        var cached = ReadCache(cachePath);
+        AuthEnvelope<AuthSession>? envelope;
+        try
+        {
+            var request = JsonSerializer.Serialize(new
+            {
+                config.ProductCode,
+                config.ModuleCode,
+                config.ScriptCode,
+                config.PluginCode,
+                PluginVersion = config.Version,
+                MachineCode = machineCode,
+                Token = cached?.Token ?? ""
+            }, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
+            using var content = new StringContent(request, Encoding.UTF8, "application/json");
+            using var response = Http.PostAsync(config.AuthBaseUrl.TrimEnd('/') + "/api/plugin/auth", content).GetAwaiter().GetResult();
+            envelope = JsonSerializer.Deserialize<AuthEnvelope<AuthSession>>(response.Content.ReadAsStringAsync().GetAwaiter().GetResult(), ReadOptions);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return Offline(cached, machineCode, cachePath);
+        }
+
+        if (envelope is not { Success: true, Data: { } session })
+        {
+            return new AuthResult { Message = string.IsNullOrWhiteSpace(envelope?.Message) ? "授权验证未通过。" : envelope!.Message };
+        }
+
+        var now = DateTimeOffset.UtcNow.ToString("o");
+        SaveCache(cachePath, new CachedAuth
+        {
+            Account = session.Account,
+            Nickname = session.Nickname,
+            Token = session.Token,
+            ExpireAt = session.ExpireAt,
+            MachineCode = machineCode,
+            ServerTimeUtc = ToUtc(session.ServerTime),
+            OfflineValidUntilUtc = ToUtc(session.OfflineValidUntil),
+            LastVerifiedLocalUtc = now,
+            LastSeenLocalUtc = now,
+            Features = session.AvailableFeatures
+                .Select(feature => new CachedFeature { Code = feature.Code, IsGranted = feature.IsGranted, OfflineValidUntilUtc = ToUtc(feature.OfflineValidUntil) })
+                .ToArray()
+        });
+        return new AuthResult
+        {
+            Success = true,
+            Message = string.IsNullOrWhiteSpace(session.AuthNotice) ? "" : Notice + session.AuthNotice,
+            GrantedFeatures = session.GrantedFeatures,
+            MemberAccount = session.Account,
+            MemberNickname = session.Nickname
+        };
+    }
+
+    private static AuthResult Offline(CachedAuth? cached, string machineCode, string cachePath)
+    {
+        var now = DateTimeOffset.UtcNow;
+        // The server's clock is carried forward by the local time since the last verification, and
+        // a local clock set back before the last run voids the copy, so changing the clock cannot
+        // stretch the offline period.
+        if (cached != null
+            && cached.MachineCode == machineCode
+            && Time(cached.LastSeenLocalUtc) <= now
+            && Time(cached.ServerTimeUtc) is { } serverTime
+            && Time(cached.LastVerifiedLocalUtc) is { } verified
+            && Time(cached.OfflineValidUntilUtc) is { } validUntil
+            && serverTime + (now - verified) <= validUntil)
+        {
+            var serverNow = serverTime + (now - verified);
+            cached.LastSeenLocalUtc = now.ToString("o");
+            SaveCache(cachePath, cached);
+            return new AuthResult
+            {
+                Success = true,
+                Message = Notice + "无法连接会员服务器，离线授权有效至 " + validUntil.ToLocalTime().ToString("yyyy-MM-dd HH:mm") + "。",
+                GrantedFeatures = cached.Features.Where(feature => feature.IsGranted && Time(feature.OfflineValidUntilUtc) >= serverNow).Select(feature => feature.Code).ToArray(),
+                MemberAccount = cached.Account,
+                MemberNickname = cached.Nickname
+            };
+        }
+
+        return new AuthResult { ConnectivityFailure = true, Message = "无法连接会员服务器，请稍后重试。" };
+    }
+
+    private static CachedAuth? ReadCache(string path)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<CachedAuth>(DpapiBox.UnprotectString(File.ReadAllText(path)));
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// A failed save only loses the offline copy; the run itself goes on.
+    /// </summary>
+    private static void SaveCache(string path, CachedAuth cache)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, DpapiBox.ProtectString(JsonSerializer.Serialize(cache)));
+        }
+        catch
+        {
+        }
+    }
+
+    private static DateTimeOffset? Time(string value)
+    {
+        return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time) ? time : null;
+    }
+
+    private static string ToUtc(string value)
+    {
+        return Time(value)?.UtcDateTime.ToString("o") ?? "";
+    }
 }

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace MidaNex;
@@ -98,9 +99,9 @@ internal static class PhotoshopBridge
             using var serverKey = Registry.ClassesRoot.OpenSubKey("CLSID\\" + clsid + "\\LocalServer32");
             // Quotes and the /Automation switch are stripped from the LocalServer32 command so its
             // directory can be compared with the install path.
-            var command = (serverKey?.GetValue(null)?.ToString() ?? "")
-                .Replace("\"", "", StringComparison.Ordinal)
-                .Replace(" /Automation", "", StringComparison.OrdinalIgnoreCase)
+            var command = Regex.Replace((serverKey?.GetValue(null)?.ToString() ?? "")
+                .Replace("\"", ""),
+                " /Automation", "", RegexOptions.IgnoreCase)
                 .Trim();
             var serverDir = Path.GetDirectoryName(command);
             return !string.IsNullOrWhiteSpace(serverDir)

@@ -22,10 +22,10 @@ internal static class DpapiBox
 
         public void Free()
         {
-            if (pbData != nint.Zero)
+            if (pbData != IntPtr.Zero)
             {
                 LocalFree(pbData);
-                pbData = nint.Zero;
+                pbData = IntPtr.Zero;
                 cbData = 0;
             }
         }
@@ -44,10 +44,10 @@ internal static class DpapiBox
 
         public void Dispose()
         {
-            if (Blob.pbData != nint.Zero)
+            if (Blob.pbData != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(Blob.pbData);
-                Blob.pbData = nint.Zero;
+                Blob.pbData = IntPtr.Zero;
                 Blob.cbData = 0;
             }
         }
@@ -82,7 +82,7 @@ internal static class DpapiBox
         var outBlob = new DATA_BLOB();
         try
         {
-            if (!CryptProtectData(ref inBlob.Blob, null, nint.Zero, nint.Zero, nint.Zero, 0, ref outBlob))
+            if (!CryptProtectData(ref inBlob.Blob, null, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0, ref outBlob))
                 throw new InvalidOperationException("DPAPI 加密失败。");
 
             return outBlob.ToArray();
@@ -100,7 +100,7 @@ internal static class DpapiBox
         var outBlob = new DATA_BLOB();
         try
         {
-            if (!CryptUnprotectData(ref inBlob.Blob, null, nint.Zero, nint.Zero, nint.Zero, 0, ref outBlob))
+            if (!CryptUnprotectData(ref inBlob.Blob, null, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0, ref outBlob))
                 throw new InvalidOperationException("DPAPI 解密失败。");
 
             return outBlob.ToArray();
