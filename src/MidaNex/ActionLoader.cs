@@ -89,24 +89,24 @@ function SeltetixLoadAction(lujing, huancunJM){
     /// </summary>
     public static string Build(string pluginDir)
     {
-        var 动作 = Directory
+        var actionFiles = Directory
             .EnumerateFiles(pluginDir, "*", SearchOption.AllDirectories)
             .Where(path => Path.GetExtension(path).Equals(".atn", StringComparison.OrdinalIgnoreCase))
             .OrderBy(path => path, StringComparer.OrdinalIgnoreCase)
             .ToArray();
-        var 构造器 = new StringBuilder();
-        foreach (var 路径 in 动作)
+        var builder = new StringBuilder();
+        foreach (var path in actionFiles)
         {
             // The key comes from the file content, so an edited .atn gets a new key and loads
             // again, while a moved file with the same bytes is still found in the cache.
-            var 动作哈希 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(路径)));
-            var 缓存键 = "atn_" + 动作哈希;
+            var actionHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
+            var cacheKey = "atn_" + actionHash;
             // JSON string serialization produces valid quoted and escaped script literals for the
             // path and the key.
-            构造器.Append("SeltetixLoadAction(" + JsonSerializer.Serialize(Path.GetFullPath(路径)) + ", " + JsonSerializer.Serialize(缓存键) + ");\n");
+            builder.Append("SeltetixLoadAction(" + JsonSerializer.Serialize(Path.GetFullPath(path)) + ", " + JsonSerializer.Serialize(cacheKey) + ");\n");
         }
-        if (构造器.Length == 0) return "";
+        if (builder.Length == 0) return "";
         // The IIFE keeps the helper functions out of the script's global scope.
-        return "\n(function(){\n" + Helpers + 构造器 + "})();\n";
+        return "\n(function(){\n" + Helpers + builder + "})();\n";
     }
 }

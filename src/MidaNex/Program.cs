@@ -16,30 +16,30 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         try
         {
-            var 请求 = ReadLauncherRequest();
+            var request = ReadLauncherRequest();
             // A command-line --plugin-dir takes precedence. The request file is used only when the
             // argument is missing or blank.
-            var 插件目录 = ArgValue(args, "--plugin-dir");
-            if (string.IsNullOrWhiteSpace(插件目录)) 插件目录 = 请求?.PluginDir;
-            if (string.IsNullOrWhiteSpace(插件目录))
+            var pluginDir = ArgValue(args, "--plugin-dir");
+            if (string.IsNullOrWhiteSpace(pluginDir)) pluginDir = request?.PluginDir;
+            if (string.IsNullOrWhiteSpace(pluginDir))
             {
                 System.Windows.Forms.MessageBox.Show("缺少插件目录参数。请从 Photoshop 菜单启动，或重新安装插件。", "示例工坊插件运行器", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                 // Exit codes: 0 success, 1 unexpected error, 2 no plugin folder, 3 missing files,
                 // 4 licence refused.
                 return 2;
             }
-            var 配置文件 = Path.Combine(插件目录, "plugin.json");
-            if (!File.Exists(配置文件))
+            var configPath = Path.Combine(pluginDir, "plugin.json");
+            if (!File.Exists(configPath))
             {
                 System.Windows.Forms.MessageBox.Show("插件文件不完整。请重新运行安装包修复。", "示例工坊插件运行器", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                 return 3;
             }
-            var config = JsonSerializer.Deserialize<PluginConfig>(File.ReadAllText(配置文件, UTF8), JsonOptions())
+            var config = JsonSerializer.Deserialize<PluginConfig>(File.ReadAllText(configPath, UTF8), JsonOptions())
                 ?? throw new InvalidOperationException("插件配置读取失败。");
             // Both the config and the package are checked before authorizing, so a broken install
             // never reaches the licence check.
-            var 密文路径 = PackageLocator.Resolve(config, 插件目录);
-            if (!File.Exists(密文路径))
+            var packagePath = PackageLocator.Resolve(config, pluginDir);
+            if (!File.Exists(packagePath))
             {
                 System.Windows.Forms.MessageBox.Show("插件加密包缺失。请重新运行安装包修复。", "示例工坊插件运行器", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                 return 3;
@@ -56,20 +56,20 @@ internal static class Program
             {
                 System.Windows.Forms.MessageBox.Show(authResult.Message, config.PluginName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
             }
-            var package = JsonSerializer.Deserialize<PluginPackage>(File.ReadAllText(密文路径, UTF8), JsonOptions())
+            var package = JsonSerializer.Deserialize<PluginPackage>(File.ReadAllText(packagePath, UTF8), JsonOptions())
                 ?? throw new InvalidOperationException("插件包读取失败。");
             var script = CryptoBox.Decrypt(package, config.PluginCode);
             // Compiled and plain scripts need different wrappers, but both receive the same grants
             // and member identity.
             if (JsxAuthEnvelope.IsJsxBin(script))
             {
-                var wrappedJsxBin = JsxAuthEnvelope.WrapJsxBin(script, config, authResult.GrantedFeatures, authResult.MemberAccount, authResult.MemberNickname, 插件目录);
-                PhotoshopBridge.RunJavaScript(wrappedJsxBin, 请求?.PhotoshopVersion, 请求?.PhotoshopPath);
+                var wrappedJsxBin = JsxAuthEnvelope.WrapJsxBin(script, config, authResult.GrantedFeatures, authResult.MemberAccount, authResult.MemberNickname, pluginDir);
+                PhotoshopBridge.RunJavaScript(wrappedJsxBin, request?.PhotoshopVersion, request?.PhotoshopPath);
             }
             else
             {
-                var wrappedScript = JsxAuthEnvelope.Wrap(script, config, authResult.GrantedFeatures, authResult.MemberAccount, authResult.MemberNickname, 插件目录);
-                PhotoshopBridge.RunJavaScript(wrappedScript, 请求?.PhotoshopVersion, 请求?.PhotoshopPath);
+                var wrappedScript = JsxAuthEnvelope.Wrap(script, config, authResult.GrantedFeatures, authResult.MemberAccount, authResult.MemberNickname, pluginDir);
+                PhotoshopBridge.RunJavaScript(wrappedScript, request?.PhotoshopVersion, request?.PhotoshopPath);
             }
             return 0;
         }
