@@ -17,65 +17,65 @@ internal static class ActionLoader
     private const string Helpers = """
 if (!$.global.SELTETIX_ATN_CACHE_V1) $.global.SELTETIX_ATN_CACHE_V1 = {};
 function SeltetixActionSets(){
-    var jieguo = [];
-    for(var isoo = 1; ; isoo++){
-        var cankao = new ActionReference();
-        cankao.putIndex(charIDToTypeID("ASet"), isoo);
-        try { jieguo.push(executeActionGet(cankao).getString(charIDToTypeID("Nm  "))); }
+    var sets = [];
+    for(var i = 1; ; i++){
+        var reference = new ActionReference();
+        reference.putIndex(charIDToTypeID("ASet"), i);
+        try { sets.push(executeActionGet(reference).getString(charIDToTypeID("Nm  "))); }
         catch(er) { break; }
     }
-    return jieguo;
+    return sets;
 }
-function SeltetixLoadAction(lujing, huancunJM){
-    var yicun = $.global.SELTETIX_ATN_CACHE_V1[huancunJM];
-    var huancunML = new Folder(Folder.userData.fsName + "/SeltetixActionCache/" + app.version);
-    var huancunWJ = new File(huancunML.fsName + "/" + huancunJM + ".txt");
-    if(!yicun && huancunWJ.exists){
-        huancunWJ.encoding = "UTF-8";
-        if(huancunWJ.open("r")){
+function SeltetixLoadAction(actionPath, cacheKey){
+    var savedSets = $.global.SELTETIX_ATN_CACHE_V1[cacheKey];
+    var cacheFolder = new Folder(Folder.userData.fsName + "/SeltetixActionCache/" + app.version);
+    var cacheFile = new File(cacheFolder.fsName + "/" + cacheKey + ".txt");
+    if(!savedSets && cacheFile.exists){
+        cacheFile.encoding = "UTF-8";
+        if(cacheFile.open("r")){
             try {
-                yicun = [];
-                while(!huancunWJ.eof){
-                    var wenben = huancunWJ.readln();
-                    if(wenben) yicun.push(decodeURIComponent(wenben));
+                savedSets = [];
+                while(!cacheFile.eof){
+                    var line = cacheFile.readln();
+                    if(line) savedSets.push(decodeURIComponent(line));
                 }
-            } catch(er){ yicun = null; }
-            finally { huancunWJ.close(); }
+            } catch(er){ savedSets = null; }
+            finally { cacheFile.close(); }
         }
     }
-    var dongzuoZ = SeltetixActionSets();
-    var yijiaZ = yicun && yicun.length > 0;
-    if(yijiaZ){
-        var shengyu = dongzuoZ.slice(0);
-        for(var isoo = 0; isoo < yicun.length; isoo++){
-            var zhaodao = false;
-            for(var jsoo = 0; jsoo < shengyu.length; jsoo++){
-                if(shengyu[jsoo] === yicun[isoo]){ shengyu.splice(jsoo, 1); zhaodao = true; break; }
+    var setsBefore = SeltetixActionSets();
+    var alreadyLoaded = savedSets && savedSets.length > 0;
+    if(alreadyLoaded){
+        var remaining = setsBefore.slice(0);
+        for(var i = 0; i < savedSets.length; i++){
+            var found = false;
+            for(var j = 0; j < remaining.length; j++){
+                if(remaining[j] === savedSets[i]){ remaining.splice(j, 1); found = true; break; }
             }
-            if(!zhaodao){ yijiaZ = false; break; }
+            if(!found){ alreadyLoaded = false; break; }
         }
     }
-    if(yijiaZ) return;
-    var dongzuoWJ = new File(lujing);
+    if(alreadyLoaded) return;
+    var actionFile = new File(actionPath);
     try {
-        if(!dongzuoWJ.exists) throw new Error("动作文件不存在");
-        app.load(dongzuoWJ);
-        var jiazaiHZ = SeltetixActionSets();
-        $.global.SELTETIX_ATN_CACHE_V1[huancunJM] = jiazaiHZ.slice(dongzuoZ.length);
+        if(!actionFile.exists) throw new Error("动作文件不存在");
+        app.load(actionFile);
+        var setsAfter = SeltetixActionSets();
+        $.global.SELTETIX_ATN_CACHE_V1[cacheKey] = setsAfter.slice(setsBefore.length);
     } catch(er) {
-        throw new Error("配套动作加载失败：" + dongzuoWJ.displayName + "\n" + er.message);
+        throw new Error("配套动作加载失败：" + actionFile.displayName + "\n" + er.message);
     }
     // Cache failure must not turn a successful Photoshop load into a plugin failure.
     try {
-        var genML = new Folder(Folder.userData.fsName + "/SeltetixActionCache");
-        if(!genML.exists) genML.create();
-        if(!huancunML.exists) huancunML.create();
-        huancunWJ.encoding = "UTF-8";
-        if(huancunWJ.open("w")){
+        var rootFolder = new Folder(Folder.userData.fsName + "/SeltetixActionCache");
+        if(!rootFolder.exists) rootFolder.create();
+        if(!cacheFolder.exists) cacheFolder.create();
+        cacheFile.encoding = "UTF-8";
+        if(cacheFile.open("w")){
             try {
-                var xinzeng = $.global.SELTETIX_ATN_CACHE_V1[huancunJM];
-                for(var isoo = 0; isoo < xinzeng.length; isoo++) huancunWJ.writeln(encodeURIComponent(xinzeng[isoo]));
-            } finally { huancunWJ.close(); }
+                var addedSets = $.global.SELTETIX_ATN_CACHE_V1[cacheKey];
+                for(var i = 0; i < addedSets.length; i++) cacheFile.writeln(encodeURIComponent(addedSets[i]));
+            } finally { cacheFile.close(); }
         }
     } catch(er){
         $.global.SELTETIX_ATN_CACHE_NOTE = "动作已加载，加载记录保存失败：" + er.message;
